@@ -10,9 +10,9 @@ namespace Badger.SqlMigrate.Providers.SqlServer;
 
 public sealed class SqlServerProvider : IDatabaseProvider
 {
-    public const string ProviderId = "sqlserver";
+    public const string IdValue = "sqlserver";
 
-    public string Id => ProviderId;
+    public string Id => IdValue;
 
     public string DisplayName => "SQL Server / Azure SQL";
 
@@ -42,6 +42,11 @@ public sealed class SqlServerProvider : IDatabaseProvider
     /// A new scratch-database helper is built on every read, bound to this provider.
     /// </summary>
     public IScratchDatabases ScratchDatabases => new SqlServerScratchDatabases(this);
+
+    /// <summary>T-SQL scripts have no include mechanism here.</summary>
+    public IScriptIncludes? Includes => null;
+
+    public string DefaultSchema => "dbo";
 
     /// <summary>Registers a key-store provider for Always Encrypted column masters.</summary>
     public static void RegisterKeyStoreProvider(string name, SqlColumnEncryptionKeyStoreProvider provider) =>

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using Badger.SqlMigrate.Core.Configuration;
 using Badger.SqlMigrate.Core.Providers;
 
 namespace Badger.SqlMigrate.Providers.SqlServer;

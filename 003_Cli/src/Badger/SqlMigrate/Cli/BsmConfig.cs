@@ -262,7 +262,7 @@ public sealed class BsmConfig
             Host = dto.Host,
             Port = dto.Port,
             Database = dto.Database,
-            Authentication = dto.Authentication ?? (dto.User is not null && dto.Password is not null ? AuthenticationKind.UserName : null),
+            Authentication = dto.Authentication ?? (dto.User is not null && dto.Password is not null ? AuthenticationKind.Password : null),
             User = dto.User,
             Password = dto.Password,
             Entra = dto.Entra ?? new EntraOptions(),

@@ -234,7 +234,7 @@ public static class Commands
         WriteGitAttributes(dir);
 
         // The result must load: problems here would break the next command.
-        var project = MigrationProject.Load(dir, provider.Id, variables: null, provider.Includes);
+        var project = MigrationProject.Load(dir, provider.Id, environment: null, provider.Includes);
         foreach (var problem in project.Problems) g.Out.Error(problem);
         g.Out.Success($"imported {imported.Changes.Count} change(s) and {imported.Repeatables.Count} repeatable(s) from {imported.Tool} into {dir}; plan head {Short(project.HeadChainId)}.");
         g.Out.Info("next: review bsm.yaml, then 'bsm plan check'. New databases: 'bsm deploy'.");
@@ -347,7 +347,7 @@ public static class Commands
         else { shadowContext = ctx.Context; shadowTunnel = null; }
         try
         {
-            var project = MigrationProject.Load(baseDir, ctx.Provider.Id, variables: null, ctx.Provider.Includes);
+            var project = MigrationProject.Load(baseDir, ctx.Provider.Id, environment: null, ctx.Provider.Includes);
 
             await using var scratch = await scratchFactory.CreateAsync(shadowEnv, shadowContext, keepShadow, ct);
             // Only the connection fields are taken from the scratch database. Variables, state
@@ -423,7 +423,7 @@ public static class Commands
             {
                 // The project now has the new change; the session and environment are the source's.
                 var recordEngine = new MigrationEngine(
-                    MigrationProject.Load(baseDir, ctx.Provider.Id, variables: null, ctx.Provider.Includes), ctx.Provider, ctx.Environment,
+                    MigrationProject.Load(baseDir, ctx.Provider.Id, environment: null, ctx.Provider.Includes), ctx.Provider, ctx.Environment,
                     ctx.Session, Actor.Current(ToolVersion), g.Out, ParseVariables(g.Variables)) { Preprocessing = ctx.Config.Preprocessor, AllowEnvironmentMismatch = g.ClaimEnvironment };
                 await recordEngine.RecordAppliedAsync(name, "generated from this database by bsm add --from-diff", ct);
                 g.Out.Info($"recorded {name} as applied in '{ctx.Environment.Name}' (it already has these changes). If you edit the scripts, use 'bsm repair {name}' here or 'bsm rebase'.");
@@ -897,7 +897,7 @@ public static class Commands
         var dir = Path.GetFullPath(g.ProjectDir);
         var config = BsmConfig.Load(dir);
         var provider = Providers.Resolve(config.Provider);
-        var head = MigrationProject.Load(dir, provider.Id, variables: null, provider.Includes).HeadChainId;
+        var head = MigrationProject.Load(dir, provider.Id, environment: null, provider.Includes).HeadChainId;
         // The default file name uses the first 12 characters of the plan head, or "empty" for a
         // plan with no changes. This assumes the head is at least 12 characters long.
         output ??= "bsm-bundle-" + (head is null ? "empty" : head[..12]) + ".zip";
@@ -1303,7 +1303,7 @@ public static class Commands
         var workspace = Open(g);
         var config = BsmConfig.Load(workspace.ConfigDir);
         var provider = Providers.Resolve(config.Provider);
-        return (MigrationProject.Load(workspace.ProjectDir, provider.Id, variables: null, provider.Includes), provider);
+        return (MigrationProject.Load(workspace.ProjectDir, provider.Id, environment: null, provider.Includes), provider);
     }
 
     /// <summary>Where this command reads from or writes to.</summary>
