@@ -16,7 +16,8 @@ public sealed class SqlServerStateStore : JournalStateStore
 
     protected override string QuoteName(string name) => "[" + name.Replace("]", "]]", StringComparison.Ordinal) + "]";
 
-    protected override string CreateSchemaSql(string schema) => "IF SCHEMA_ID(@schema) IS NULL EXEC(N'CREATE SCHEMA ' + QUOTENAME(@schema));";
+    // EXEC (...) concatenates only literals and variables, so the quoted name goes through a variable.
+    protected override string CreateSchemaSql(string schema) => "IF SCHEMA_ID(@schema) IS NULL BEGIN DECLARE @sql nvarchar(max) = N'CREATE SCHEMA ' + QUOTENAME(@schema); EXEC (@sql); END;";
 
     protected override string CreateTableSql(string table, string columns) => $"IF OBJECT_ID(@table, N'U') IS NULL CREATE TABLE {table} ({columns});";
 

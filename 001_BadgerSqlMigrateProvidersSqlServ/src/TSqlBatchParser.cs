@@ -1,8 +1,69 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
 using Badger.SqlMigrate.Core.Providers;
 
 namespace Badger.SqlMigrate.Providers.SqlServer;
 
-public sealed class TSqlBatchParser : IScriptParser
+/// <summary>Splits a T-SQL script at lines holding only GO (with an optional repeat count), as sqlcmd does.</summary>
+public sealed partial class TSqlBatchParser : IScriptParser
 {
-    public IReadOnlyList<ScriptBatch> Split(string script) => throw new NotImplementedException();
+    public IReadOnlyList<ScriptBatch> Split(string script)
+    {
+        var batches = new List<ScriptBatch>();
+        int start = 0, line = 1;
+        foreach (Match go in GoRegex().Matches(Blank(script)))
+        {
+            Add(batches, script[start..go.Index], line, go.Groups[1].Success ? int.Parse(go.Groups[1].Value, CultureInfo.InvariantCulture) : 1);
+            int next = Math.Min(go.Index + go.Length + 1, script.Length);
+            line += script.AsSpan(start, next - start).Count('\n');
+            start = next;
+        }
+        Add(batches, script[start..], line, 1);
+        return batches;
+    }
+
+    private static void Add(List<ScriptBatch> batches, string text, int line, int count) =>
+        batches.AddRange(Enumerable.Repeat(new ScriptBatch(text, line), string.IsNullOrWhiteSpace(text) ? 0 : count));
+
+    /// <summary>
+    /// The script with comments, strings and quoted identifiers as spaces (line breaks stay), so a GO inside them is not a
+    /// separator and offsets keep their lines.
+    /// </summary>
+    private static string Blank(string sql)
+    {
+        char[] text = sql.ToCharArray();
+        for (int i = 0; i < sql.Length; i++)
+        {
+            char c = sql[i], next = i + 1 < sql.Length ? sql[i + 1] : '\0';
+            int end;
+            if (c == '-' && next == '-') end = sql.IndexOf('\n', i);
+            else if (c == '/' && next == '*') end = CommentEnd(sql, i);
+            else if (c is '\'' or '"' or '[') end = QuoteEnd(sql, i, c == '[' ? ']' : c);
+            else continue;
+            if (end < 0) end = sql.Length;
+            for (int k = i; k < end; k++) if (text[k] != '\n') text[k] = ' ';
+            i = end - 1;
+        }
+        return new string(text);
+    }
+
+    private static int CommentEnd(string s, int i)
+    {
+        for (int k = i + 2, depth = 1; k < s.Length - 1; k++)
+        {
+            if (s[k] == '/' && s[k + 1] == '*') { depth++; k++; }
+            else if (s[k] == '*' && s[k + 1] == '/') { k++; if (--depth == 0) return k + 1; }
+        }
+        return -1;
+    }
+
+    private static int QuoteEnd(string s, int i, char close)
+    {
+        for (int k = i + 1; k < s.Length; k++)
+            if (s[k] == close && (++k >= s.Length || s[k] != close)) return k;
+        return -1;
+    }
+
+    [GeneratedRegex(@"^[ \t]*GO(?:[ \t]+([0-9]+))?[ \t]*\r?$", RegexOptions.IgnoreCase | RegexOptions.Multiline)]
+    private static partial Regex GoRegex();
 }

@@ -156,8 +156,8 @@ public sealed class BsmConfig
                         pre = pre with { Unknown = policy };
                         break;
                     case "sqlcmdsyntax":
-                        // An explicit YAML null keeps the default of true; a non-boolean value
-                        // makes GetValue throw.
+                        // An explicit YAML null keeps the default of true.
+                        expect(node is null || node.GetValueKind() is JsonValueKind.True or JsonValueKind.False, "preprocessor.sqlCmdSyntax must be true or false.");
                         pre = pre with { SqlCmdSyntax = node?.GetValue<bool>() ?? true };
                         break;
                     default:

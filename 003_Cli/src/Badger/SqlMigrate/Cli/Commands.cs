@@ -1186,6 +1186,7 @@ public static class Commands
     public static int EnvList(GlobalOptions g)
     {
         var config = BsmConfig.Load(Open(g).ConfigDir);
+        Providers.Resolve(config.Provider);
         var environments = config.Environments.Keys.OrderBy(n => n, StringComparer.Ordinal).Select(name =>
         {
             var merged = config.Merge(name);
@@ -1199,7 +1200,7 @@ public static class Commands
                 host = merged["host"]?.ToString() ?? (merged["connectionString"] is not null ? "(connection string)" : null),
                 database = merged["database"]?.ToString(),
                 authentication = merged["authentication"]?.ToString(),
-                @protected = merged["protected"]?.GetValue<bool>() ?? false,
+                @protected = merged["protected"]?.GetValueKind() switch { null or JsonValueKind.False => false, JsonValueKind.True => true, _ => throw new MigrationException($"environment '{name}': protected must be true or false.") },
                 ordering = merged["ordering"]?.ToString() ?? "dependency",
             };
         }).ToList();
@@ -1217,11 +1218,12 @@ public static class Commands
     {
         var workspace = Open(g);
         var config = BsmConfig.Load(workspace.ConfigDir);
+        var provider = Providers.Resolve(config.Provider);
         var environment = config.ResolveEnvironment(g.Environment, g.ConnectionString);
         var json = System.Text.Json.JsonSerializer.SerializeToNode(environment, ShowJsonOptions)!;
         Mask(json);
         Console.WriteLine(json.ToJsonString(ShowJsonOptions));
-        foreach (var problem in Providers.Resolve(config.Provider).ValidateEnvironment(environment))
+        foreach (var problem in provider.ValidateEnvironment(environment))
             g.Out.Error(problem);
         return Ok;
     }

@@ -1,0 +1,23 @@
+#!/usr/bin/env bash
+# Builds bsm and runs the tests against a throwaway local PostgreSQL (installed from apt when missing),
+# listening on 127.0.0.1:${BSM_TEST_PGPORT:-55432} with user postgres, password bsm.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+port=${BSM_TEST_PGPORT:-55432}
+data=${BSM_TEST_PGDATA:-/tmp/bsm-test-pg}
+bin=$(ls -d /usr/lib/postgresql/*/bin 2>/dev/null | sort -V | tail -n 1 || true)
+if [ -z "$bin" ]; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql >/dev/null
+  bin=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)
+fi
+as_pg() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
+if ! as_pg "$bin/pg_isready" -q -h 127.0.0.1 -p "$port"; then
+  if [ ! -f "$data/PG_VERSION" ]; then
+    mkdir -p "$data"; [ "$(id -u)" = 0 ] && chown postgres "$data"
+    echo bsm > /tmp/bsm-test-pw; chmod 644 /tmp/bsm-test-pw
+    as_pg "$bin/initdb" -D "$data" -U postgres --auth=scram-sha-256 --pwfile=/tmp/bsm-test-pw >/dev/null
+  fi
+  as_pg "$bin/pg_ctl" -s -D "$data" -l "$data/log" -o "-h 127.0.0.1 -p $port -k /tmp" -w start
+fi
+export BSM_TEST_PG="Host=127.0.0.1;Port=$port;Username=postgres;Password=bsm"
+dotnet test BadgerSqlMigrate.sln "$@"
