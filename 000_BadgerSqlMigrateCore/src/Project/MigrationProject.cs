@@ -33,6 +33,9 @@ public sealed class MigrationProject
 
     public required IReadOnlyList<string> Problems { get; init; }
 
+    /// <summary>Files the provider's include commands spliced into the scripts (full paths).</summary>
+    public IReadOnlySet<string> IncludedFiles { get; init; } = new HashSet<string>();
+
     public string? HeadChainId => Changes.Count == 0 ? null : Changes[^1].ChainId;
 
     public MigrationChange? Find(string name) => Changes.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.Ordinal));
@@ -100,7 +103,7 @@ public sealed class MigrationProject
         if (environment is not null)
             AddScripts(Path.Combine(root, ProjectPaths.EnvironmentsFolder, environment), $"@{environment}/", $"{ProjectPaths.EnvironmentsFolder}/{environment}");
 
-        return new MigrationProject { Root = root, Changes = changes, Repeatables = repeatables, Problems = problems };
+        return new MigrationProject { Root = root, Changes = changes, Repeatables = repeatables, Problems = problems, IncludedFiles = included };
     }
 
     // Each script is labelled and length-prefixed, so moving text from one script to another, or
