@@ -26,21 +26,22 @@ public sealed partial class TSqlBatchParser : IScriptParser
         batches.AddRange(Enumerable.Repeat(new ScriptBatch(text, line), string.IsNullOrWhiteSpace(text) ? 0 : count));
 
     /// <summary>
-    /// The script with comments, strings and quoted identifiers as spaces (line breaks stay), so a GO inside them is not a
-    /// separator and offsets keep their lines.
+    /// The text with comments, strings and quoted identifiers as spaces (line breaks stay, so offsets keep their lines); an
+    /// unterminated one is reported with its offset and what it is.
     /// </summary>
-    private static string Blank(string sql)
+    internal static string Blank(string sql, Action<int, string>? unterminated = null)
     {
         char[] text = sql.ToCharArray();
         for (int i = 0; i < sql.Length; i++)
         {
             char c = sql[i], next = i + 1 < sql.Length ? sql[i + 1] : '\0';
             int end;
-            if (c == '-' && next == '-') end = sql.IndexOf('\n', i);
-            else if (c == '/' && next == '*') end = CommentEnd(sql, i);
+            string what = c == '\'' ? "quoted string" : "quoted identifier";
+            if (c == '-' && next == '-') (end, what) = (sql.IndexOf('\n', i) is var newline and >= 0 ? newline : sql.Length, "");
+            else if (c == '/' && next == '*') (end, what) = (CommentEnd(sql, i), "comment");
             else if (c is '\'' or '"' or '[') end = QuoteEnd(sql, i, c == '[' ? ']' : c);
             else continue;
-            if (end < 0) end = sql.Length;
+            if (end < 0) { unterminated?.Invoke(i, what); end = sql.Length; }
             for (int k = i; k < end; k++) if (text[k] != '\n') text[k] = ' ';
             i = end - 1;
         }

@@ -17,7 +17,7 @@ public sealed partial class TSqlLinter : IScriptLinter
 
         foreach (ScriptBatch batch in parser.Split(script))
         {
-            string text = Blank(batch.Text, (index, what) => diagnostics.Add(
+            string text = TSqlBatchParser.Blank(batch.Text, (index, what) => diagnostics.Add(
                 new LintDiagnostic(LintSeverity.Error, $"unterminated {what}", LineOf(batch, index), "BSM005")));
             // A procedure, function or trigger is the whole of its batch; its body runs when it is called, not when the change creates it.
             if (!inTransaction || ModuleRegex().IsMatch(text)) continue;
@@ -48,43 +48,6 @@ public sealed partial class TSqlLinter : IScriptLinter
     private static int LineOf(ScriptBatch batch, int index) => batch.StartLine + batch.Text.AsSpan(0, index).Count('\n');
 
     private static string Collapse(string text) => WhitespaceRegex().Replace(text.Trim(), " ");
-
-    /// <summary>The batch with comments, strings and quoted identifiers as spaces (line breaks stay, so offsets keep their lines).</summary>
-    private static string Blank(string sql, Action<int, string> unterminated)
-    {
-        char[] text = sql.ToCharArray();
-        for (int i = 0; i < sql.Length; i++)
-        {
-            char c = sql[i], next = i + 1 < sql.Length ? sql[i + 1] : '\0';
-            int end;
-            string what = c == '\'' ? "quoted string" : "quoted identifier";
-            if (c == '-' && next == '-') (end, what) = (sql.IndexOf('\n', i) is var newline and >= 0 ? newline : sql.Length, "");
-            else if (c == '/' && next == '*') (end, what) = (CommentEnd(sql, i), "comment");
-            else if (c is '\'' or '"' or '[') end = QuoteEnd(sql, i, c == '[' ? ']' : c);
-            else continue;
-            if (end < 0) { unterminated(i, what); end = sql.Length; }
-            for (int k = i; k < end; k++) if (text[k] != '\n') text[k] = ' ';
-            i = end - 1;
-        }
-        return new string(text);
-    }
-
-    private static int CommentEnd(string s, int i)
-    {
-        for (int k = i + 2, depth = 1; k < s.Length - 1; k++)
-        {
-            if (s[k] == '/' && s[k + 1] == '*') { depth++; k++; }
-            else if (s[k] == '*' && s[k + 1] == '/') { k++; if (--depth == 0) return k + 1; }
-        }
-        return -1;
-    }
-
-    private static int QuoteEnd(string s, int i, char close)
-    {
-        for (int k = i + 1; k < s.Length; k++)
-            if (s[k] == close && (++k >= s.Length || s[k] != close)) return k;
-        return -1;
-    }
 
     [GeneratedRegex(@"\s+")]
     private static partial Regex WhitespaceRegex();
