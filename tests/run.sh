@@ -12,11 +12,10 @@ if [ -z "$bin" ]; then
 fi
 as_pg() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
 if ! as_pg "$bin/pg_isready" -q -h 127.0.0.1 -p "$port"; then
-  if [ ! -f "$data/PG_VERSION" ]; then
-    mkdir -p "$data"; [ "$(id -u)" = 0 ] && chown postgres "$data"
-    echo bsm > /tmp/bsm-test-pw; chmod 644 /tmp/bsm-test-pw
-    as_pg "$bin/initdb" -D "$data" -U postgres --auth=scram-sha-256 --pwfile=/tmp/bsm-test-pw >/dev/null
-  fi
+  # A cluster left by a killed run may hold a stale postmaster.pid; the cluster is throwaway, so start anew.
+  rm -rf "$data"; mkdir -p "$data"; [ "$(id -u)" = 0 ] && chown postgres "$data"
+  echo bsm > /tmp/bsm-test-pw; chmod 644 /tmp/bsm-test-pw
+  as_pg "$bin/initdb" -D "$data" -U postgres --auth=scram-sha-256 --pwfile=/tmp/bsm-test-pw >/dev/null
   as_pg "$bin/pg_ctl" -s -D "$data" -l "$data/log" -o "-h 127.0.0.1 -p $port -k /tmp" -w start
 fi
 export BSM_TEST_PG="Host=127.0.0.1;Port=$port;Username=postgres;Password=bsm"
