@@ -25,6 +25,14 @@ public sealed partial class PlanFile
     private const string TimestampFormat = "yyyy-MM-dd'T'HH:mm:ss'Z'";
     private static readonly string[] TimestampFormats = [TimestampFormat, "yyyy-MM-dd'T'HH:mm:ssK", "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK"];
 
+    /// <summary>The comment lines a new plan starts with.</summary>
+    public const string Header =
+        "# Badger SQL Migrate plan: one change per line, in deploy order.\n" +
+        "#   name [requires ...] !notx !irreversible @timestamp author  # note\n" +
+        "#   @tag                                                       (tags the change above)\n" +
+        "# Merged with git's union driver (see .gitattributes), so concurrent additions never conflict.\n" +
+        "# Run 'bsm plan check' after merging.\n\n";
+
     public IReadOnlyList<PlanChange> Changes { get; }
 
     /// <summary>Malformed lines, as messages naming their line number.</summary>

@@ -87,12 +87,7 @@ public static class Commands
         Directory.CreateDirectory(Path.Combine(dir, "environments"));
 
         WriteIfMissing(Path.Combine(dir, ProjectPaths.ConfigFile), provider.Id == PostgreSqlProvider.IdValue ? PostgreSqlConfigTemplate : SqlServerConfigTemplate(provider.Id));
-        WriteIfMissing(Path.Combine(dir, ProjectPaths.PlanFile),
-            "# Badger SQL Migrate plan: one change per line, in deploy order.\n" +
-            "#   name [requires ...] !notx !irreversible @timestamp author  # note\n" +
-            "#   @tag                                                       (tags the change above)\n" +
-            "# Merged with git's union driver (see .gitattributes), so concurrent additions never conflict.\n" +
-            "# Run 'bsm plan check' after merging.\n\n");
+        WriteIfMissing(Path.Combine(dir, ProjectPaths.PlanFile), PlanFile.Header);
         WriteGitAttributes(dir);
         g.Out.Success($"initialized {provider.DisplayName} project in {dir}");
         g.Out.Info("next: bsm add <change-name>");
