@@ -10,6 +10,6 @@ public static class KeyStoreProviders
 
     public static void Register(string name, SqlColumnEncryptionKeyStoreProvider provider) => Registered[name] = provider;
 
-    internal static IReadOnlyDictionary<string, SqlColumnEncryptionKeyStoreProvider> Snapshot() =>
+    internal static Dictionary<string, SqlColumnEncryptionKeyStoreProvider> Snapshot() =>
         new Dictionary<string, SqlColumnEncryptionKeyStoreProvider>(Registered, StringComparer.Ordinal);
 }

@@ -92,6 +92,8 @@ public static class SqlServerConnectionFactory
             builder.InitialCatalog = environment.Database;
 
         IAccessTokenProvider? tokens = null;
+        // An environment signing in without Entra (a password) reaches the vault with the default credential chain.
+        var vaultKind = AuthenticationKind.EntraDefault;
         switch (environment.Authentication)
         {
             case AuthenticationKind.Password:
@@ -103,6 +105,7 @@ public static class SqlServerConnectionFactory
                 break;
             case { } kind when kind.ToString().StartsWith("Entra", StringComparison.Ordinal):
                 tokens = context.Tokens ?? throw new MigrationException($"environment '{environment.Name}': {kind} needs a token source, but none was supplied.");
+                vaultKind = kind;
                 break;
         }
 
@@ -129,6 +132,12 @@ public static class SqlServerConnectionFactory
         foreach ((string key, string value) in environment.ConnectionProperties)
             builder[key] = value;
 
+        // A key store registered through SqlServerProvider.RegisterKeyStoreProvider wins over this one.
+        var keyStores = KeyStoreProviders.Snapshot();
+        if (!keyStores.ContainsKey(AzureKeyVaultKeyStore.Name) && SqlServerEnvironmentResources.UsesKeyStore(environment, AzureKeyVaultKeyStore.Name)
+            && context.CreateTokenProvider(vaultKind, environment.Entra) is { } vaultTokens)
+            keyStores[AzureKeyVaultKeyStore.Name] = new AzureKeyVaultKeyStore(vaultTokens);
+
         var connection = new SqlConnection(builder.ConnectionString);
         if (tokens is not null)
         {
@@ -150,9 +159,7 @@ public static class SqlServerConnectionFactory
 
         Endpoint target = ResolveEndpoint(environment);
         string description = $"sqlserver://{target.Host}:{target.Port}/{builder.InitialCatalog}{(context.EndpointOverride is null ? string.Empty : " (via ssh)")}";
-        // No Azure Key Vault provider package is available here: AZURE_KEY_VAULT master keys need a
-        // provider registered under that name through SqlServerProvider.RegisterKeyStoreProvider.
-        return (connection, description, KeyStoreProviders.Snapshot());
+        return (connection, description, keyStores);
     }
 
     private static bool HasUser(string? connectionString)
