@@ -280,7 +280,7 @@ public sealed partial class SqlServerSchemaInspector : ISchemaInspector
     /// of a view, procedure, function or trigger.
     /// </summary>
     [GeneratedRegex(@"\A(?<lead>(?:\s+|--[^\n]*\n|/\*.*?\*/)*)CREATE\s+(?:OR\s+ALTER\s+)?(?=VIEW|PROC|FUNCTION|TRIGGER)", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
-    private static partial Regex LeadingCreateRegex();
+    internal static partial Regex LeadingCreateRegex();
 
     /// <summary>
     /// Only the first match is replaced and the regex is anchored at the start, so CREATE text
