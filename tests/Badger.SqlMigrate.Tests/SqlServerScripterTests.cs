@@ -16,7 +16,7 @@ public sealed class SqlServerScripterTests
     public void AddFromDiffReportsAnUnreachableServer()
     {
         var dir = Bsm.TempDir();
-        Bsm.Run(Bsm.Options(dir), g => Commands.Init(g, "sqlserver"));
+        File.WriteAllText(Path.Combine(dir, "bsm.plan"), "");
         File.WriteAllText(Path.Combine(dir, "bsm.yaml"), """
             provider: sqlserver
             defaultEnvironment: local

@@ -184,8 +184,10 @@ public sealed partial class SqlServerScripter : ISchemaScripter
         void Visit(Item m, HashSet<Item> path)
         {
             if (done.Contains(m) || !path.Add(m)) return;
+            var definition = Rest(m.Text, 3);
             foreach (var d in modules)
-                if (d != m && Regex.IsMatch(Rest(m.Text, 3), $@"\b{Regex.Escape(d.Owner[(d.Owner.IndexOf('.') + 1)..])}\b", RegexOptions.IgnoreCase)) Visit(d, path);
+                if (d != m && d.Owner[(d.Owner.IndexOf('.') + 1)..] is var name && definition.Contains(name, StringComparison.OrdinalIgnoreCase)
+                    && Regex.IsMatch(definition, $@"\b{Regex.Escape(name)}\b", RegexOptions.IgnoreCase)) Visit(d, path);
             done.Add(m);
         }
         foreach (var m in modules) Visit(m, []);
