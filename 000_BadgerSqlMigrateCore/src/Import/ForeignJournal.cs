@@ -1,10 +1,14 @@
+using System.Globalization;
+using System.IO.Hashing;
+using System.Text;
+using System.Text.RegularExpressions;
 using Badger.SqlMigrate.Core.Project;
 using Badger.SqlMigrate.Core.Providers;
 
 namespace Badger.SqlMigrate.Core.Import;
 
 /// <summary>Another tool's journal table read as rows of column name to value.</summary>
-public static class ForeignJournal
+public static partial class ForeignJournal
 {
     /// <summary>Every row of the table, found by name without regard to case (tools create it quoted or not).</summary>
     private static async Task<IReadOnlyList<IReadOnlyDictionary<string, object?>>> ReadAsync(IDatabaseSession session, IDatabaseProvider provider, string schema, string table, CancellationToken cancellationToken)
@@ -17,19 +21,57 @@ public static class ForeignJournal
         return rows.Select(r => (IReadOnlyDictionary<string, object?>)new Dictionary<string, object?>(r, StringComparer.OrdinalIgnoreCase)).ToList();
     }
 
-    public static Task<IReadOnlyList<IReadOnlyDictionary<string, object?>>> ReadFlywayAsync(IDatabaseSession session, IDatabaseProvider provider, string schema, string table, CancellationToken cancellationToken) => throw new NotImplementedException();
+    public static Task<IReadOnlyList<IReadOnlyDictionary<string, object?>>> ReadFlywayAsync(IDatabaseSession session, IDatabaseProvider provider, string schema, string table, CancellationToken cancellationToken) => ReadAsync(session, provider, schema, table, cancellationToken);
 
-    public static Task<IReadOnlyList<IReadOnlyDictionary<string, object?>>> ReadDbUpAsync(IDatabaseSession session, IDatabaseProvider provider, string schema, string table, CancellationToken cancellationToken) => throw new NotImplementedException();
+    public static Task<IReadOnlyList<IReadOnlyDictionary<string, object?>>> ReadDbUpAsync(IDatabaseSession session, IDatabaseProvider provider, string schema, string table, CancellationToken cancellationToken) => ReadAsync(session, provider, schema, table, cancellationToken);
 
     public static Task<IReadOnlyList<IReadOnlyDictionary<string, object?>>> ReadGrateAsync(IDatabaseSession session, IDatabaseProvider provider, string schema, string table, CancellationToken cancellationToken) => throw new NotImplementedException();
 
     public static Task<IReadOnlyList<IReadOnlyDictionary<string, object?>>> ReadSqitchAsync(IDatabaseSession session, IDatabaseProvider provider, string schema, string table, CancellationToken cancellationToken) => throw new NotImplementedException();
 
-    public static string? FlywayTarget(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows, bool checkChecksums) => throw new NotImplementedException();
+    /// <summary>The latest imported change among Flyway's successful versioned rows.</summary>
+    public static string? FlywayTarget(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows, bool checkChecksums)
+    {
+        var target = -1;
+        foreach (var row in rows.Where(r => r["version"] is not null && r["success"] is true && r["script"] is string))
+        {
+            var script = (string)row["script"]!;
+            var index = project.Changes.ToList().FindIndex(c => c.Name == ImportedProject.ChangeName(script));
+            if (index < 0) continue;
+            // Flyway checksums a versioned script's own text, before placeholder replacement.
+            if (checkChecksums && row["checksum"] is int recorded && recorded != FlywayChecksum(FlywaySource(project.Changes[index].DeployScript)))
+                throw new MigrationException($"{script} differs from the script Flyway applied (checksum {recorded}). Restore it, or pass --skip-checksums to baseline anyway.");
+            target = Math.Max(target, index);
+        }
+        return target < 0 ? null : project.Changes[target].Name;
+    }
 
-    public static IReadOnlyList<string> FlywayRepeatables(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows, Func<RepeatableScript, string> render) => throw new NotImplementedException();
+    /// <summary>Repeatables whose rendered text has the checksum of their latest successful Flyway run (Flyway checksums them after placeholder replacement).</summary>
+    public static IReadOnlyList<string> FlywayRepeatables(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows, Func<RepeatableScript, string> render)
+    {
+        var latest = rows.Where(r => r["version"] is null && r["success"] is true && r["script"] is string)
+            .OrderBy(r => System.Convert.ToInt64(r["installed_rank"], CultureInfo.InvariantCulture))
+            .GroupBy(r => ImportedProject.ChangeName((string)r["script"]!)).ToDictionary(g => g.Key, g => g.Last()["checksum"]);
+        return project.Repeatables.Where(r => latest.GetValueOrDefault(ImportedProject.ChangeName(r.Name)) is int recorded && recorded == FlywayChecksum(render(r))).Select(r => r.Name).ToList();
+    }
 
-    public static string? DbUpTarget(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows) => throw new NotImplementedException();
+    /// <summary>CRC-32 of the script's lines without their line breaks or a BOM, as Java's signed int.</summary>
+    private static int FlywayChecksum(string script) =>
+        unchecked((int)Crc32.HashToUInt32(Encoding.UTF8.GetBytes(script.TrimStart('\uFEFF').Replace("\r", string.Empty, StringComparison.Ordinal).Replace("\n", string.Empty, StringComparison.Ordinal))));
+
+    /// <summary>The Flyway text an imported script came from: {name} was ${name}, {{name}} was {name}.</summary>
+    private static string FlywaySource(string script) =>
+        ImportedReference().Replace(script, m => (m.Groups["literal"].Success ? "{" : "${") + m.Groups["name"].Value + "}");
+
+    [GeneratedRegex(@"(?<literal>\{\{" + FlywayImporter.VariableName + @"\}\})|\{" + FlywayImporter.VariableName + @"\}")]
+    private static partial Regex ImportedReference();
+
+    /// <summary>The last plan change DbUp's journal names; embedded-resource names may carry a namespace before the imported name.</summary>
+    public static string? DbUpTarget(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows)
+    {
+        var names = rows.Select(r => ImportedProject.ChangeName((string)r["ScriptName"]!)).ToList();
+        return project.Changes.LastOrDefault(c => names.Any(n => n == c.Name || n.EndsWith("." + c.Name, StringComparison.Ordinal)))?.Name;
+    }
 
     public static string? SqitchTarget(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows, bool checkHashes) => throw new NotImplementedException();
 
