@@ -50,7 +50,7 @@ public static partial class ForeignJournal
     public static IReadOnlyList<string> FlywayRepeatables(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows, Func<RepeatableScript, string> render)
     {
         var latest = rows.Where(r => r["version"] is null && r["success"] is true && r["script"] is string)
-            .OrderBy(r => System.Convert.ToInt64(r["installed_rank"], CultureInfo.InvariantCulture))
+            .OrderBy(r => Convert.ToInt64(r["installed_rank"], CultureInfo.InvariantCulture))
             .GroupBy(r => ImportedProject.ChangeName((string)r["script"]!)).ToDictionary(g => g.Key, g => g.Last()["checksum"]);
         return project.Repeatables.Where(r => latest.GetValueOrDefault(ImportedProject.ChangeName(r.Name)) is int recorded && recorded == FlywayChecksum(render(r))).Select(r => r.Name).ToList();
     }
