@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 using Badger.SqlMigrate.Core.Project;
 using Badger.SqlMigrate.Core.Providers;
 
@@ -21,9 +24,9 @@ public static class ForeignJournal
 
     public static Task<IReadOnlyList<IReadOnlyDictionary<string, object?>>> ReadDbUpAsync(IDatabaseSession session, IDatabaseProvider provider, string schema, string table, CancellationToken cancellationToken) => throw new NotImplementedException();
 
-    public static Task<IReadOnlyList<IReadOnlyDictionary<string, object?>>> ReadGrateAsync(IDatabaseSession session, IDatabaseProvider provider, string schema, string table, CancellationToken cancellationToken) => throw new NotImplementedException();
+    public static Task<IReadOnlyList<IReadOnlyDictionary<string, object?>>> ReadGrateAsync(IDatabaseSession session, IDatabaseProvider provider, string schema, string table, CancellationToken cancellationToken) => ReadAsync(session, provider, schema, table, cancellationToken);
 
-    public static Task<IReadOnlyList<IReadOnlyDictionary<string, object?>>> ReadSqitchAsync(IDatabaseSession session, IDatabaseProvider provider, string schema, string table, CancellationToken cancellationToken) => throw new NotImplementedException();
+    public static Task<IReadOnlyList<IReadOnlyDictionary<string, object?>>> ReadSqitchAsync(IDatabaseSession session, IDatabaseProvider provider, string schema, string table, CancellationToken cancellationToken) => ReadAsync(session, provider, schema, table, cancellationToken);
 
     public static string? FlywayTarget(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows, bool checkChecksums) => throw new NotImplementedException();
 
@@ -31,9 +34,55 @@ public static class ForeignJournal
 
     public static string? DbUpTarget(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows) => throw new NotImplementedException();
 
-    public static string? SqitchTarget(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows, bool checkHashes) => throw new NotImplementedException();
+    /// <summary>Sqitch deploys in plan order, so the nth row of a change name is that change's nth instance in the plan (reworks).</summary>
+    public static string? SqitchTarget(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows, bool checkHashes)
+    {
+        string? target = null;
+        var seen = new Dictionary<string, int>(StringComparer.Ordinal);
+        foreach (var row in rows.OrderBy(r => r["committed_at"]))
+        {
+            var name = (string)row["change"]!;
+            if (project.Find(SqitchImporter.ChangeName(name, seen[name] = seen.GetValueOrDefault(name) + 1)) is not { } change) continue;
+            // Sqitch's script_hash is the SHA-1 of the deploy file.
+            if (checkHashes && !string.Equals(row["script_hash"] as string, Convert.ToHexStringLower(SHA1.HashData(Encoding.UTF8.GetBytes(change.DeployScript))), StringComparison.OrdinalIgnoreCase))
+                throw Mismatch("Sqitch", $"deploy/{name}.sql", change.Name);
+            target = change.Name;
+        }
+        return target;
+    }
 
-    public static string? GrateTarget(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows, Func<MigrationChange, string>? render) => throw new NotImplementedException();
+    /// <summary>The last change whose script grate (or RoundhousE) has run, each such script's newest hash compared unless render is null.</summary>
+    public static string? GrateTarget(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows, Func<MigrationChange, string>? render)
+    {
+        string? target = null;
+        var hashes = GrateHashes(rows);
+        foreach (var change in project.Changes)
+            foreach (var (script, hash) in hashes)
+            {
+                // Change names are folder_path or, with --ignore-directory-names, the file name alone; the journal holds the path inside the folder.
+                var name = ImportedProject.ChangeName(script.Replace('/', '_'));
+                if (change.Name != name && !change.Name.EndsWith("_" + name, StringComparison.Ordinal)) continue;
+                if (render is not null && GrateHash(render(change)) != hash) throw Mismatch("grate", script, change.Name);
+                target = change.Name;
+            }
+        return target;
+    }
 
-    public static IReadOnlyList<string> GrateRepeatables(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows, Func<RepeatableScript, string> render) => throw new NotImplementedException();
+    public static IReadOnlyList<string> GrateRepeatables(MigrationProject project, IReadOnlyList<IReadOnlyDictionary<string, object?>> rows, Func<RepeatableScript, string> render)
+    {
+        var hashes = GrateHashes(rows);
+        return project.Repeatables.Where(r => hashes.Any(h => (r.Name == h.Key || r.Name.EndsWith("/" + h.Key, StringComparison.Ordinal)) && h.Value == GrateHash(render(r)))).Select(r => r.Name).ToList();
+    }
+
+    /// <summary>Each script's newest text_hash.</summary>
+    private static Dictionary<string, string?> GrateHashes(IReadOnlyList<IReadOnlyDictionary<string, object?>> rows) =>
+        rows.OrderBy(r => Convert.ToInt64(r["id"], CultureInfo.InvariantCulture)).GroupBy(r => (string)r["script_name"]!)
+            .ToDictionary(g => g.Key, g => g.Last()["text_hash"] as string, StringComparer.Ordinal);
+
+    /// <summary>grate's (and RoundhousE's) hash: MD5 of the UTF-8 text with quotes doubled and line ends as LF, in base64.</summary>
+    private static string GrateHash(string text) =>
+        Convert.ToBase64String(MD5.HashData(Encoding.UTF8.GetBytes(text.Replace("'", "''").Replace("\r\n", "\n").Replace('\r', '\n'))));
+
+    private static MigrationException Mismatch(string tool, string script, string change) =>
+        new($"{script}: the hash {tool} recorded differs from changes/{change}/deploy.sql. Restore the script, or pass --skip-checksums to baseline without comparing.");
 }
