@@ -45,7 +45,7 @@ public static class ForeignJournal
             if (project.Find(SqitchImporter.ChangeName(name, seen[name] = seen.GetValueOrDefault(name) + 1)) is not { } change) continue;
             // Sqitch's script_hash is the SHA-1 of the deploy file.
             if (checkHashes && !string.Equals(row["script_hash"] as string, Convert.ToHexStringLower(SHA1.HashData(Encoding.UTF8.GetBytes(change.DeployScript))), StringComparison.OrdinalIgnoreCase))
-                throw Mismatch("Sqitch", $"deploy/{name}.sql", change.Name);
+                throw Mismatch("Sqitch", $"change '{name}'", change.Name);
             target = change.Name;
         }
         return target;
