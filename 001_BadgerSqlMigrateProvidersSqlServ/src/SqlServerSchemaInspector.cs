@@ -209,50 +209,26 @@ public sealed partial class SqlServerSchemaInspector : ISchemaInspector
     /// Module definitions may span many lines; a line starts a new entry only when its text before
     /// the first bar is a known kind.
     /// </summary>
-    public IReadOnlyList<SchemaEntry> Parse(string dump)
+    public IReadOnlyList<SchemaEntry> Parse(string dump) => SchemaEntry.Split(dump, Kinds, Entry);
+
+    // An entry's first line names it; the lines after it continue a multi-line definition.
+    private static SchemaEntry Entry(List<string> lines)
     {
-        var entries = new List<SchemaEntry>();
-        var current = new List<string>();
-        // An empty dump splits into one empty line, which becomes a lone empty group and is
-        // dropped below.
-        foreach (var line in dump.Split('\n'))
+        var all = string.Join('\n', lines);
+        var parts = lines[0].Split('|');
+        // Missing fields read as empty so a short or malformed line still gets a summary.
+        string Field(int i) => i < parts.Length ? parts[i] : string.Empty;
+        // Summary fields follow the dump layout: column lines carry the ordinal in field 2, so
+        // the column name is field 3; modules and objects carry the type in field 1.
+        var summary = parts[0] switch
         {
-            var separator = line.IndexOf('|', StringComparison.Ordinal);
-            // separator > 0 rules out a line starting with a bar; a continuation line that happens
-            // to begin with a kind and a bar would split the entry.
-            if (separator > 0 && Kinds.Contains(line[..separator]) && current.Count > 0)
-            {
-                entries.Add(Entry(current));
-                current.Clear();
-            }
-
-            current.Add(line);
-        }
-
-        // A single empty line is the empty-dump case and yields no entry.
-        if (current.Count > 0 && !(current.Count == 1 && current[0].Length == 0))
-            entries.Add(Entry(current));
-        return entries;
-
-        // An entry's first line names it; the lines after it continue a multi-line definition.
-        static SchemaEntry Entry(List<string> lines)
-        {
-            var all = string.Join('\n', lines);
-            var parts = lines[0].Split('|');
-            // Missing fields read as empty so a short or malformed line still gets a summary.
-            string Field(int i) => i < parts.Length ? parts[i] : string.Empty;
-            // Summary fields follow the dump layout: column lines carry the ordinal in field 2, so
-            // the column name is field 3; modules and objects carry the type in field 1.
-            var summary = parts[0] switch
-            {
-                "column" => "column " + Field(1) + "." + Field(3),
-                "index" or "check" or "fk" or "partitioned" => parts[0] + " " + Field(1) + "." + Field(2),
-                "module" or "object" => parts[0] + " " + Field(2),
-                "schema" or "type" or "sequence" or "temporal" or "synonym" or "pscheme" or "pfunction" => parts[0] + " " + Field(1),
-                _ => all
-            };
-            return new SchemaEntry(summary, all);
-        }
+            "column" => "column " + Field(1) + "." + Field(3),
+            "index" or "check" or "fk" or "partitioned" => parts[0] + " " + Field(1) + "." + Field(2),
+            "module" or "object" => parts[0] + " " + Field(2),
+            "schema" or "type" or "sequence" or "temporal" or "synonym" or "pscheme" or "pfunction" => parts[0] + " " + Field(1),
+            _ => all
+        };
+        return new SchemaEntry(summary, all);
     }
 
     /// <summary>

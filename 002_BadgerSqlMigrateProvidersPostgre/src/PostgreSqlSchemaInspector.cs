@@ -150,42 +150,21 @@ public sealed class PostgreSqlSchemaInspector : ISchemaInspector
         return string.Join('\n', lines);
     }
 
-    /// <summary>
-    /// As <c>SqlServerSchemaInspector.Parse</c>: a line starts a new entry only when its text before the first bar is a known
-    /// kind; other lines continue the definition above.
-    /// </summary>
-    public IReadOnlyList<SchemaEntry> Parse(string dump)
-    {
-        var entries = new List<SchemaEntry>();
-        var current = new List<string>();
-        foreach (var line in dump.Split('\n'))
-        {
-            var separator = line.IndexOf('|', StringComparison.Ordinal);
-            if (separator > 0 && Kinds.Contains(line[..separator]) && current.Count > 0)
-            {
-                entries.Add(Entry(current));
-                current.Clear();
-            }
-            current.Add(line);
-        }
-        if (current.Count > 0 && !(current.Count == 1 && current[0].Length == 0))
-            entries.Add(Entry(current));
-        return entries;
+    public IReadOnlyList<SchemaEntry> Parse(string dump) => SchemaEntry.Split(dump, Kinds, Entry);
 
-        static SchemaEntry Entry(List<string> lines)
+    private static SchemaEntry Entry(List<string> lines)
+    {
+        var all = string.Join('\n', lines);
+        var parts = lines[0].Split('|');
+        string Field(int i) => i < parts.Length ? parts[i] : string.Empty;
+        var key = parts[0] switch
         {
-            var all = string.Join('\n', lines);
-            var parts = lines[0].Split('|');
-            string Field(int i) => i < parts.Length ? parts[i] : string.Empty;
-            var key = parts[0] switch
-            {
-                "column" => "column " + Field(1) + "." + Field(3),
-                "constraint" or "index" or "trigger" => parts[0] + " " + Field(1) + "." + Field(2),
-                "privilege" => "privilege " + Field(1) + " " + Field(2),
-                _ when Kinds.Contains(parts[0]) => parts[0] + " " + Field(1),
-                _ => all,
-            };
-            return new SchemaEntry(key, all);
-        }
+            "column" => "column " + Field(1) + "." + Field(3),
+            "constraint" or "index" or "trigger" => parts[0] + " " + Field(1) + "." + Field(2),
+            "privilege" => "privilege " + Field(1) + " " + Field(2),
+            _ when Kinds.Contains(parts[0]) => parts[0] + " " + Field(1),
+            _ => all,
+        };
+        return new SchemaEntry(key, all);
     }
 }
