@@ -536,7 +536,7 @@ public static class Commands
                 // Missing in every deployable environment means the name is undefined in bsm.yaml.
                 // Missing in only some names just those. Both cases are errors. An empty
                 // environment list reports nothing.
-                if (missing.Count == byEnvironment.Count)
+                if (byEnvironment.Count > 0 && missing.Count == byEnvironment.Count)
                     errors.Add($"{path} line {reference.Line}: variable '{reference.Name}' is not defined in bsm.yaml (or write {{{{{reference.Name}}}}} for a literal).");
                 else if (missing.Count > 0)
                     errors.Add($"{path} line {reference.Line}: variable '{reference.Name}' is not defined for environment(s) {string.Join(", ", missing)}.");
