@@ -85,7 +85,7 @@ public sealed class SqlServerProvider : IDatabaseProvider
         try
         {
             // Only a SqlException is wrapped; any other failure, including cancellation,
-            // propagates with the connection left to the caller's unwinding.
+            // propagates once the connection is disposed.
             await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (SqlException ex)
@@ -94,6 +94,11 @@ public sealed class SqlServerProvider : IDatabaseProvider
             // created.
             await connection.DisposeAsync().ConfigureAwait(false);
             throw new MigrationException($"Could not connect to {description}: {ex.Message}", ex);
+        }
+        catch
+        {
+            await connection.DisposeAsync().ConfigureAwait(false);
+            throw;
         }
 
         // From here the session owns the connection and the key stores.
@@ -133,8 +138,8 @@ public sealed class SqlServerProvider : IDatabaseProvider
             new KeyValuePair<string, string>("server", $"{engine} {version["version"]} ({version["edition"]})"),
             new KeyValuePair<string, string>("login", System.Convert.ToString(version["login"], CultureInfo.InvariantCulture) ?? string.Empty),
             new KeyValuePair<string, string>("database", System.Convert.ToString(version["database"], CultureInfo.InvariantCulture) ?? string.Empty),
-            new KeyValuePair<string, string>("encrypted", System.Convert.ToString(version["encrypted"], CultureInfo.InvariantCulture) ?? "unknown"),
-            new KeyValuePair<string, string>("auth scheme", System.Convert.ToString(version["auth_scheme"], CultureInfo.InvariantCulture) ?? "unknown")
+            new KeyValuePair<string, string>("encrypted", version["encrypted"] is null or DBNull ? "unknown" : System.Convert.ToString(version["encrypted"], CultureInfo.InvariantCulture)!),
+            new KeyValuePair<string, string>("auth scheme", version["auth_scheme"] is null or DBNull ? "unknown" : System.Convert.ToString(version["auth_scheme"], CultureInfo.InvariantCulture)!)
         };
     }
 

@@ -70,6 +70,11 @@ public sealed class PostgreSqlProvider : IDatabaseProvider
                 : $"{exception.Message} ({exception.InnerException.Message})";
             throw new MigrationException($"Could not connect to {description}: {message}", exception);
         }
+        catch
+        {
+            await connection.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
 
         return new PostgreSqlSession(connection, description)
         {
