@@ -1,4 +1,3 @@
-using System.Data.Common;
 using Badger.SqlMigrate.Core;
 using Badger.SqlMigrate.Core.Configuration;
 using Badger.SqlMigrate.Core.Providers;
@@ -29,22 +28,7 @@ public static class SqlServerConnectionFactory
                 problems.Add($"environment '{name}': invalid connectionString: {exception.Message}");
             }
         }
-        foreach ((string key, string value) in environment.ConnectionProperties)
-        {
-            // Assigned into a real builder and the connection string generated, so anything
-            // SqlClient would refuse (an unknown keyword, a value of the wrong kind) is refused here.
-            try
-            {
-                DbConnectionStringBuilder builder = new SqlConnectionStringBuilder();
-                builder[key] = value;
-                _ = builder.ConnectionString;
-            }
-            catch (Exception exception) when
-                (exception is ArgumentException or FormatException or InvalidOperationException or KeyNotFoundException)
-            {
-                problems.Add($"environment '{name}': connectionProperties '{key}': {exception.Message}");
-            }
-        }
+        problems.AddRange(environment.ConnectionPropertyProblems(() => new SqlConnectionStringBuilder()));
         if (environment.Authentication is AuthenticationKind.Password && string.IsNullOrEmpty(environment.User) && !HasUser(environment.ConnectionString))
             problems.Add($"environment '{name}': password authentication requires 'user'.");
         foreach (string key in environment.ProviderSettings.Select(kv => kv.Key).Where(k => !KnownSettings.Contains(k, StringComparer.OrdinalIgnoreCase)))
