@@ -1,18 +1,14 @@
 namespace Badger.SqlMigrate.Core.Configuration;
 
-#pragma warning disable S1694 // An abstract class should have both abstract and concrete methods
 /// <summary>
-/// Enumeration for partition boundaries for the <see cref="IPartitionFunction"/>.<see cref="IPartitionFunction.Boundaries"/> enumerable.
+/// Whether a schema fingerprint holds the boundary values of partition functions (and, on SQL Server,
+/// the filegroup of each partition), or only the partitioning itself.
 /// </summary>
 public enum PartitionBoundaries
 {
-    /// <summary>
-    /// Include the relevant boundary when counting or enumerating ranges between the <see href="https://learn.microsoft.com/en-us/sql/t-sql/functions/boundary-value-on-partition-range-transact-sql">Boundary Values</see>.
-    /// </summary>
+    /// <summary>Boundary values are part of the fingerprint, so a changed boundary shows as drift.</summary>
     Include,
 
-    /// <summary>
-    /// Ignore the relevant boundary when counting or enumerating ranges between the <see href="https://learn.microsoft.com/en-us/sql/t-sql/functions/boundary-value-on-partition-range-transact-sql">Boundary Values</see>.
-    /// </summary>
+    /// <summary>Boundary values are left out of the fingerprint.</summary>
     Ignore
 }
