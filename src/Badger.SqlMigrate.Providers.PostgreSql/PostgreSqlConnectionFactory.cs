@@ -93,11 +93,11 @@ public static class PostgreSqlConnectionFactory
         Endpoint target = ResolveEndpoint(environment);
 
         // An endpoint override (an SSH tunnel) replaces host and port.
-        Endpoint? announced = context.EndpointOverride;
-        if (announced is not null)
+        Endpoint? endpointOverride = context.EndpointOverride;
+        if (endpointOverride is not null)
         {
-            builder.Host = announced.Host;
-            builder.Port = announced.Port;
+            builder.Host = endpointOverride.Host;
+            builder.Port = endpointOverride.Port;
         }
         if (!string.IsNullOrEmpty(environment.User))
             builder.Username = environment.User;
@@ -110,13 +110,13 @@ public static class PostgreSqlConnectionFactory
                 // Kerberos/SSPI: no password.
                 builder.Password = null;
                 break;
-            case var f when f.ToString().StartsWith("Entra", StringComparison.Ordinal):
+            case var entraKind when entraKind.ToString().StartsWith("Entra", StringComparison.Ordinal):
                 // An access token is a password from Npgsql's side. It travels inside the connection, so the
                 // transport is raised to at least Require.
                 if (context.Tokens is null)
-                    throw new MigrationException($"environment '{environment.Name}': {f} needs a token source, but none was supplied.");
+                    throw new MigrationException($"environment '{environment.Name}': {entraKind} needs a token source, but none was supplied.");
                 builder.Password = (await context.Tokens.GetTokenAsync(new[] { EntraScope }, cancellationToken).ConfigureAwait(false)).Token;
-                if ((builder.SslMode is SslMode.Disable or SslMode.Allow or SslMode.Prefer))
+                if (builder.SslMode is SslMode.Disable or SslMode.Allow or SslMode.Prefer)
                     builder.SslMode = SslMode.Require;
                 break;
         }

@@ -1,3 +1,4 @@
+using Badger.SqlMigrate.Core;
 using Badger.SqlMigrate.Core.Providers;
 
 namespace Badger.SqlMigrate.Providers.PostgreSql;
@@ -23,7 +24,7 @@ public sealed class PostgreSqlDeployLock : IDeployLock
 
             if (DateTime.UtcNow >= deadline)
             {
-                throw new Core.MigrationException(
+                throw new MigrationException(
                     $"Timed out after {timeout.TotalSeconds:0}s waiting for the deploy lock '{key}'. " +
                     "Another bsm deploy is running against this database.");
             }

@@ -13,9 +13,7 @@ public sealed class PostgreSqlFingerprintSettings
     public const string SectionName = "schemaFingerprint";
 
     /// <summary>The defaults in force when nothing is configured.</summary>
-    public static readonly PostgreSqlFingerprintSettings Default = new()
-    {
-    };
+    public static readonly PostgreSqlFingerprintSettings Default = new();
 
     private static readonly JsonSerializerOptions JsonOptions = new()
     {

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Linq;
 using Badger.SqlMigrate.Core;
 using Badger.SqlMigrate.Core.Configuration;
 using Badger.SqlMigrate.Core.Providers;
@@ -21,7 +20,7 @@ public sealed class SqlServerProvider : IDatabaseProvider
         TransactionalDdl = true,
         SupportsDeployLock = true,
         SupportsSchemaFingerprint = true,
-        SupportedAuthentication = System.Enum.GetValues<AuthenticationKind>().ToHashSet()
+        SupportedAuthentication = Enum.GetValues<AuthenticationKind>().ToHashSet()
     };
 
     public IScriptParser Parser { get; } = new TSqlBatchParser();
@@ -109,7 +108,7 @@ public sealed class SqlServerProvider : IDatabaseProvider
         IDatabaseSession session, CancellationToken cancellationToken)
     {
         // The query yields one row, so index 0 is always present.
-        var version = (await session.QueryAsync(
+        var row = (await session.QueryAsync(
             """
             SELECT
                 CAST(SERVERPROPERTY('ProductVersion') AS nvarchar(128)) AS version,
@@ -124,7 +123,7 @@ public sealed class SqlServerProvider : IDatabaseProvider
 
         // Engine edition codes not listed here, including on-premises editions, all report as
         // plain SQL Server.
-        var engine = System.Convert.ToInt32(version["engine_edition"], CultureInfo.InvariantCulture) switch
+        var engine = Convert.ToInt32(row["engine_edition"], CultureInfo.InvariantCulture) switch
         {
             5 => "Azure SQL Database",
             8 => "Azure SQL Managed Instance",
@@ -135,11 +134,11 @@ public sealed class SqlServerProvider : IDatabaseProvider
         // reads as "unknown".
         return new[]
         {
-            new KeyValuePair<string, string>("server", $"{engine} {version["version"]} ({version["edition"]})"),
-            new KeyValuePair<string, string>("login", System.Convert.ToString(version["login"], CultureInfo.InvariantCulture) ?? string.Empty),
-            new KeyValuePair<string, string>("database", System.Convert.ToString(version["database"], CultureInfo.InvariantCulture) ?? string.Empty),
-            new KeyValuePair<string, string>("encrypted", version["encrypted"] is null or DBNull ? "unknown" : System.Convert.ToString(version["encrypted"], CultureInfo.InvariantCulture)!),
-            new KeyValuePair<string, string>("auth scheme", version["auth_scheme"] is null or DBNull ? "unknown" : System.Convert.ToString(version["auth_scheme"], CultureInfo.InvariantCulture)!)
+            new KeyValuePair<string, string>("server", $"{engine} {row["version"]} ({row["edition"]})"),
+            new KeyValuePair<string, string>("login", Convert.ToString(row["login"], CultureInfo.InvariantCulture) ?? string.Empty),
+            new KeyValuePair<string, string>("database", Convert.ToString(row["database"], CultureInfo.InvariantCulture) ?? string.Empty),
+            new KeyValuePair<string, string>("encrypted", row["encrypted"] is null or DBNull ? "unknown" : Convert.ToString(row["encrypted"], CultureInfo.InvariantCulture)!),
+            new KeyValuePair<string, string>("auth scheme", row["auth_scheme"] is null or DBNull ? "unknown" : Convert.ToString(row["auth_scheme"], CultureInfo.InvariantCulture)!)
         };
     }
 
@@ -150,5 +149,5 @@ public sealed class SqlServerProvider : IDatabaseProvider
     /// <summary>
     /// Closing brackets are doubled so a name such as a]b quotes as [a]]b].
     /// </summary>
-    public string QuoteIdentifier(string name) => "[" + name.Replace("]", "]]", System.StringComparison.Ordinal) + "]";
+    public string QuoteIdentifier(string name) => "[" + name.Replace("]", "]]", StringComparison.Ordinal) + "]";
 }
