@@ -48,7 +48,7 @@ public sealed class BsmConfig
     {
         PropertyNameCaseInsensitive = true,
         Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase, allowIntegerValues: true) },
-        UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow,
+        UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow,
     };
 
     private static readonly HashSet<string> RootKeys = new(StringComparer.OrdinalIgnoreCase)
@@ -108,7 +108,7 @@ public sealed class BsmConfig
                 $"{FileName} line {ex.Start.Line}: {ex.InnerException?.Message ?? ex.Message}", ex);
         }
 
-        void expect(bool condition, string message)
+        void Expect(bool condition, string message)
         {
             if (!condition)
             {
@@ -143,22 +143,22 @@ public sealed class BsmConfig
 
         var variables = Flatten(root["variables"] as JsonObject);
 
-        var pre = new PreprocessorOptions();
-        if (root["preprocessor"] is JsonObject pnode)
+        var preprocessor = new PreprocessorOptions();
+        if (root["preprocessor"] is JsonObject preprocessorNode)
         {
-            foreach (var (key, node) in pnode)
+            foreach (var (key, node) in preprocessorNode)
             {
                 switch (key.ToLowerInvariant())
                 {
                     case "unknown":
-                        expect(Enum.TryParse<UnknownVariablePolicy>(Scalar(node), true, out var policy),
+                        Expect(Enum.TryParse<UnknownVariablePolicy>(Scalar(node), true, out var policy),
                             "preprocessor.unknown must be 'error' or 'keep'.");
-                        pre = pre with { Unknown = policy };
+                        preprocessor = preprocessor with { Unknown = policy };
                         break;
                     case "sqlcmdsyntax":
                         // An explicit YAML null keeps the default of true.
-                        expect(node is null || node.GetValueKind() is JsonValueKind.True or JsonValueKind.False, "preprocessor.sqlCmdSyntax must be true or false.");
-                        pre = pre with { SqlCmdSyntax = node?.GetValue<bool>() ?? true };
+                        Expect(node is null || node.GetValueKind() is JsonValueKind.True or JsonValueKind.False, "preprocessor.sqlCmdSyntax must be true or false.");
+                        preprocessor = preprocessor with { SqlCmdSyntax = node?.GetValue<bool>() ?? true };
                         break;
                     default:
                         throw new MigrationException($"{FileName}: unknown preprocessor setting '{key}'. Known: unknown, sqlcmdSyntax.");
@@ -173,7 +173,7 @@ public sealed class BsmConfig
             root["defaultEnvironment"]?.ToString(),
             variables,
             environments,
-            pre);
+            preprocessor);
     }
 
     /// <summary>
@@ -184,7 +184,7 @@ public sealed class BsmConfig
     {
         // Precedence: command-line request, then the BSM_ENV process variable, then
         // defaultEnvironment; a variable set to an empty string is taken as a name, not as absent.
-        var name = requested ?? System.Environment.GetEnvironmentVariable("BSM_ENV") ?? DefaultEnvironment;
+        var name = requested ?? Environment.GetEnvironmentVariable("BSM_ENV") ?? DefaultEnvironment;
         if (name is null)
         {
             var deployable = DeployableEnvironments.ToList();
@@ -247,11 +247,11 @@ public sealed class BsmConfig
         // Environment variables are re-wrapped in a fresh JsonObject with cloned values because
         // the nodes already belong to dto.Variables; they are flattened with dots and then
         // override shared variables of the same name, ignoring case.
-        foreach (var (var, value) in Flatten(dto.Variables is null
+        foreach (var (key, value) in Flatten(dto.Variables is null
             ? null
             : new JsonObject(dto.Variables.Select(kv => KeyValuePair.Create(kv.Key, kv.Value?.DeepClone())))))
         {
-            variables[var] = value;
+            variables[key] = value;
         }
 
         return new DeploymentEnvironment
@@ -357,9 +357,9 @@ public sealed class BsmConfig
         var merged = new JsonObject();
         // Walk from the root template down to the requested environment so later (more specific)
         // entries overwrite earlier ones; a chain prod -> _base applies _base first, then prod.
-        foreach (var envName in chain.AsEnumerable().Reverse().Select(n => Environments[n]))
+        foreach (var environment in chain.AsEnumerable().Reverse().Select(n => Environments[n]))
         {
-            DeepMerge(merged, envName);
+            DeepMerge(merged, environment);
         }
 
         // extends only steers the chain walk; removing it keeps the key out of the deserialized

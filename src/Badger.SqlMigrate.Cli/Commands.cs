@@ -1,6 +1,9 @@
+using System.Globalization;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using Badger.SqlMigrate.Connectivity;
 using Badger.SqlMigrate.Core;
@@ -49,8 +52,8 @@ public static class Commands
     {
         WriteIndented = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-        DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
-        Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
     };
 
     /// <summary>Bundles extracted so far this run; the same bundle extracts once.</summary>
@@ -321,15 +324,15 @@ public static class Commands
 
         // Refuse a source that has changes already written but not applied: deploy its plan prefix if
         // it is behind, repair if it was edited.
-        var stuck = await ctx.Engine.StatusAsync(ct);
+        var status = await ctx.Engine.StatusAsync(ct);
         // A mismatched hash, an orphan or a non-certified history would make the live database
         // differ from any plan prefix. Those differences would then end up in the generated
         // script, so the command stops here.
-        if (stuck.Mismatched.Any() || stuck.Orphans.Count > 0 || !stuck.Certified)
+        if (status.Mismatched.Any() || status.Orphans.Count > 0 || !status.Certified)
             throw new MigrationException($"'{ctx.Environment.Name}' must have exactly a prefix of the plan deployed, in order (check 'bsm status'); otherwise the comparison would include other differences. Deploy or rebase it first.");
         // The shadow is deployed up to the last applied change. With nothing applied it gets only
         // repeatables (OnlyRepeatables below), and the whole live schema becomes the new change.
-        var baseline = stuck.Applied.Count == 0 ? null : stuck.Applied[^1].Name;
+        var baseline = status.Applied.Count == 0 ? null : status.Applied[^1].Name;
         g.Out.Muted($"comparing {ctx.Session.Description} with a shadow database built from the plan" + (baseline is null ? " (repeatables only)" : $" up to '{baseline}'"));
 
         var shadowEnv = shadowEnvironment is null ? ctx.Environment : ctx.Config.ResolveEnvironment(shadowEnvironment, null);
@@ -339,7 +342,7 @@ public static class Commands
         // source's context is reused and shadowTunnel stays null, so the finally block only
         // disposes a tunnel opened here.
         if (shadowEnvironment is not null) (shadowContext, shadowTunnel) = Prepare(g, ctx.Provider, shadowEnv, baseDir);
-        else { shadowContext = ctx.Context; shadowTunnel = null; }
+        else shadowContext = ctx.Context;
         try
         {
             var project = MigrationProject.Load(baseDir, ctx.Provider.Id, environment: null, ctx.Provider.Includes);
@@ -451,7 +454,7 @@ public static class Commands
     {
         // The built-in names env and db are checked as well as the configured variables.
         // Duplicates that differ only in case are checked once.
-        var names = engine.Environment.Variables.Keys.Select(static k => k).Concat(["env", "db"]).Distinct(StringComparer.OrdinalIgnoreCase);
+        var names = engine.Environment.Variables.Keys.Concat(["env", "db"]).Distinct(StringComparer.OrdinalIgnoreCase);
         foreach (var name in names)
         {
             string value;
@@ -489,8 +492,8 @@ public static class Commands
         var (project, provider) = LoadProject(g);
         var engine = new MigrationEngine(project, provider, new DeploymentEnvironment { Name = "check" }, OfflineSession.Instance, Actor.Current(ToolVersion), g.Out);
         var lint = engine.Lint();
-        var errors = project.Problems.Concat(lint.Where(l => l.Item3.Severity == LintSeverity.Error).Select(FormatLint)).ToList();
-        var warnings = lint.Where(l => l.Item3.Severity == LintSeverity.Warning).Select(FormatLint).ToList();
+        var errors = project.Problems.Concat(lint.Where(l => l.Diagnostic.Severity == LintSeverity.Error).Select(FormatLint)).ToList();
+        var warnings = lint.Where(l => l.Diagnostic.Severity == LintSeverity.Warning).Select(FormatLint).ToList();
         CheckVariableReferences(g, project, errors, warnings);
 
         if (g.Out.Json) g.Out.WriteJson(new { ok = errors.Count == 0, changes = project.Changes.Count, head = project.HeadChainId, errors, warnings });
@@ -640,9 +643,7 @@ public static class Commands
     private sealed class OfflineSession : IDatabaseSession
     {
         public static readonly OfflineSession Instance = new();
-#pragma warning disable CS0067 // unused by design
         public event Action<string>? Message { add { } remove { } }
-#pragma warning restore CS0067
         public string Description => "offline";
         public bool InTransaction => false;
         public TimeSpan? CommandTimeout { get; set; }
@@ -881,7 +882,7 @@ public static class Commands
         // starts at 2. A taken name keeps increasing the number until taken returns false.
         var match = Regex.Match(name, @"^(?<base>.+)-v(?<n>\d+)$");
         var basename = match.Success ? match.Groups["base"].Value : name;
-        var next = match.Success ? int.Parse(match.Groups["n"].Value, System.Globalization.CultureInfo.InvariantCulture) + 1 : 2;
+        var next = match.Success ? int.Parse(match.Groups["n"].Value, CultureInfo.InvariantCulture) + 1 : 2;
         while (taken($"{basename}-v{next}")) next++;
         return $"{basename}-v{next}";
     }
@@ -1130,7 +1131,7 @@ public static class Commands
     }
 
     // ------------------------------------------------------------------
-    // Shared plumbing
+    // environment and sign-in commands
     // ------------------------------------------------------------------
 
     public static async Task<int> Doctor(GlobalOptions g, CancellationToken ct)
@@ -1215,7 +1216,7 @@ public static class Commands
         var config = BsmConfig.Load(workspace.ConfigDir);
         var provider = Providers.Resolve(config.Provider);
         var environment = config.ResolveEnvironment(g.Environment, g.ConnectionString);
-        var json = System.Text.Json.JsonSerializer.SerializeToNode(environment, ShowJsonOptions)!;
+        var json = JsonSerializer.SerializeToNode(environment, ShowJsonOptions)!;
         Mask(json);
         Console.WriteLine(json.ToJsonString(ShowJsonOptions));
         foreach (var problem in provider.ValidateEnvironment(environment))
@@ -1273,22 +1274,22 @@ public static class Commands
         }
     }
 
-    private static void Mask(System.Text.Json.Nodes.JsonNode? node)
+    private static void Mask(JsonNode? node)
     {
-        if (node is System.Text.Json.Nodes.JsonObject obj)
+        if (node is JsonObject obj)
         {
             foreach (var key in obj.Select(kv => kv.Key).ToList())
             {
                 var lower = key.ToLowerInvariant();
                 // Secret-valued properties; connection strings have their password masked separately.
-                if (obj[key] is System.Text.Json.Nodes.JsonValue && (lower.EndsWith("password", StringComparison.Ordinal) || lower.EndsWith("secret", StringComparison.Ordinal) || lower.EndsWith("accesstoken", StringComparison.Ordinal) || lower.EndsWith("passphrase", StringComparison.Ordinal))) { obj[key] = "********"; continue; }
+                if (obj[key] is JsonValue && (lower.EndsWith("password", StringComparison.Ordinal) || lower.EndsWith("secret", StringComparison.Ordinal) || lower.EndsWith("accesstoken", StringComparison.Ordinal) || lower.EndsWith("passphrase", StringComparison.Ordinal))) { obj[key] = "********"; continue; }
                 // Only the password or pwd value inside a connection string is masked, up to the
                 // next ';'. The value's other keywords stay readable.
-                if (lower == "connectionstring" && obj[key]?.ToString() is { } cs) { obj[key] = System.Text.RegularExpressions.Regex.Replace(cs, @"(?i)(password|pwd)\s*=\s*[^;]*", "$1=********"); continue; }
+                if (lower == "connectionstring" && obj[key]?.ToString() is { } cs) { obj[key] = Regex.Replace(cs, @"(?i)(password|pwd)\s*=\s*[^;]*", "$1=********"); continue; }
                 Mask(obj[key]);
             }
         }
-        else if (node is System.Text.Json.Nodes.JsonArray arr) foreach (var item in arr) Mask(item);
+        else if (node is JsonArray arr) foreach (var item in arr) Mask(item);
     }
 
     // ------------------------------------------------------------------
@@ -1464,7 +1465,7 @@ public static class Commands
             throw new MigrationException("aborted.");
     }
 
-    private static readonly System.Text.UTF8Encoding Utf8NoBom = new(false);
+    private static readonly UTF8Encoding Utf8NoBom = new(false);
 
     private static void AppendLine(string path, string line)
     {

@@ -24,7 +24,7 @@ public sealed class ConsoleOutput : IMigrationLog
     {
         Json = json;
         this.verbose = verbose;
-        color = !noColor && string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable("NO_COLOR")) && !Console.IsOutputRedirected && !Console.IsErrorRedirected;
+        color = !noColor && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("NO_COLOR")) && !Console.IsOutputRedirected && !Console.IsErrorRedirected;
     }
 
     public bool Json { get; }
