@@ -85,9 +85,9 @@ public static class Commands
         var provider = Providers.Resolve(providerId);
         var dir = Path.GetFullPath(g.ProjectDir);
         Directory.CreateDirectory(dir);
-        Directory.CreateDirectory(Path.Combine(dir, "changes"));
-        Directory.CreateDirectory(Path.Combine(dir, "repeatable"));
-        Directory.CreateDirectory(Path.Combine(dir, "environments"));
+        Directory.CreateDirectory(Path.Combine(dir, ProjectPaths.ChangesFolder));
+        Directory.CreateDirectory(Path.Combine(dir, ProjectPaths.RepeatableFolder));
+        Directory.CreateDirectory(Path.Combine(dir, ProjectPaths.EnvironmentsFolder));
 
         WriteIfMissing(Path.Combine(dir, ProjectPaths.ConfigFile), provider.Id == PostgreSqlProvider.IdValue ? PostgreSqlConfigTemplate : SqlServerConfigTemplate(provider.Id));
         WriteIfMissing(Path.Combine(dir, ProjectPaths.PlanFile), PlanFile.Header);
